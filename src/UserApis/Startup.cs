@@ -6,6 +6,10 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Text.Json;
 using GALREVAN.OrderService.Business.Payment.Export;
+using GALREVAN.Framework.ApiUtils.Utils;
+using GALREVAN.OrderService.Business;
+using GALREVAN.OrderService.Domain.Queries;
+using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.OrderService.UserApis
 {
@@ -21,11 +25,16 @@ namespace GALREVAN.OrderService.UserApis
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddControllers()
-                ;
+                .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
 
             services.AddApiVersioning();
 
             services.AddScoped<IPaymentExportService, PaymentExportService>();
+            services.AddDbContext<OrderDbContext>(options => options.UseSqlite(Configuration.GetConnectionString("OrderDb")));
+            services.AddScoped<IHttpRequestHelper, HttpRequestHelper>();
+            services.AddScoped<IOrderService, OrderService.Business.OrderService>();
+            services.AddScoped<IOrderLineItemService, OrderLineItemService>();
+            services.AddMediatR(cfg => cfg.RegisterServicesFromAssemblies(typeof(Startup).Assembly, typeof(GetOrderQuery).Assembly));
         }
 
         public void Configure(IApplicationBuilder app, IWebHostEnvironment env)
@@ -33,6 +42,11 @@ namespace GALREVAN.OrderService.UserApis
             if (env.IsDevelopment())
             {
                 app.UseDeveloperExceptionPage();
+            }
+
+            using (var scope = app.ApplicationServices.CreateScope())
+            {
+                scope.ServiceProvider.GetRequiredService<OrderDbContext>().Database.EnsureCreated();
             }
 
             app.UseHttpsRedirection();

@@ -1,0 +1,10 @@
+namespace GALREVAN.OrderService.Business.Payment.Export
+{
+    public interface IPaymentExportService
+    {
+    }
+
+    public class PaymentExportService : IPaymentExportService
+    {
+    }
+}
