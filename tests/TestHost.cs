@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 
 namespace GALREVAN.OrderService.Tests
 {
@@ -39,7 +40,10 @@ namespace GALREVAN.OrderService.Tests
 
         private void UseDatabase(IWebHostBuilder builder)
         {
-            builder.UseSetting("ConnectionStrings:OrderDb", "Data Source=" + _database + ";Pooling=false");
+            builder.ConfigureAppConfiguration(configuration => configuration.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:OrderDb"] = "Data Source=" + _database + ";Pooling=false"
+            }));
         }
     }
 
