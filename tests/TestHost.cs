@@ -17,7 +17,10 @@ namespace GALREVAN.OrderService.Tests
         public TestHost()
         {
             UserApis = new WebApplicationFactory<UserApis.Program>().WithWebHostBuilder(UseDatabase);
+            Apis = new WebApplicationFactory<Apis.Program>().WithWebHostBuilder(UseDatabase);
         }
+
+        public WebApplicationFactory<Apis.Program> Apis { get; }
 
         public WebApplicationFactory<UserApis.Program> UserApis { get; }
 
@@ -35,6 +38,7 @@ namespace GALREVAN.OrderService.Tests
         public void Dispose()
         {
             UserApis.Dispose();
+            Apis.Dispose();
             File.Delete(_database);
         }
 

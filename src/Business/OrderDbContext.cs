@@ -1,4 +1,5 @@
 using GALREVAN.OrderService.Business.Models;
+using GALREVAN.OrderService.Entities;
 using Microsoft.EntityFrameworkCore;
 
 namespace GALREVAN.OrderService.Business
@@ -16,6 +17,8 @@ namespace GALREVAN.OrderService.Business
         public DbSet<LineItem> LineItems { get; set; }
 
         public DbSet<OrderPayment> OrderPayments { get; set; }
+
+        public DbSet<TransactionControlPeriodEntity> TransactionControlPeriods { get; set; }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)
         {

@@ -33,15 +33,11 @@ namespace GALREVAN.OrderService.Apis.Controllers
         private readonly ITransactionControlImportExport _transactionControlImportExport;
         private readonly IHostEnvironment _hostEnvironment;
 
-        /// <summary>
-        /// The logger is typed for OrderPaymentController, so log entries from this controller
-        /// appear under that category.
-        /// </summary>
         public TransactionControlPeriodController(ITransactionControlPeriodRepository transactionControlPeriodRepository,
             ITransactionControlImportExport transactionControlImportExport,
             IHostEnvironment hostEnvironment,
             IHttpRequestHelper httpRequestHelper,
-            ILogger<OrderPaymentController> logger)
+            ILogger<TransactionControlPeriodController> logger)
             : base(httpRequestHelper, logger)
         {
             _transactionControlPeriodRepository = transactionControlPeriodRepository;

@@ -95,5 +95,11 @@ namespace GALREVAN.OrderService.Business.Models
         public DateTime PaymentDate { get; set; }
 
         public string Status { get; set; }
+
+        public string Type { get; set; }
+
+        public string TransactionCode { get; set; }
+
+        public TransactionControlResultEnum? TransactionControlResult { get; set; }
     }
 }
