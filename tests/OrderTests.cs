@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.Json.Nodes;
 
 namespace GALREVAN.OrderService.Tests
 {
@@ -15,19 +14,13 @@ namespace GALREVAN.OrderService.Tests
         /// <summary>
         /// An order with one form holding two line items and a payment.
         /// </summary>
-        public static object NewOrder(string number, string type = "sale", string status = "New", string workflowState = "open", decimal amount = 100, string paymentDate = "2026-12-01T10:00:00", object paymentFields = null)
+        public static object NewOrder(string number, string type = "sale", string status = "New", string workflowState = "open", object payment = null)
         {
-            var payment = new JsonObject { ["amount"] = amount, ["paymentMethod"] = "card", ["paymentDate"] = paymentDate };
-            foreach (var field in JsonNode.Parse(System.Text.Json.JsonSerializer.Serialize(paymentFields ?? new { })).AsObject().ToList())
-            {
-                payment[field.Key] = field.Value?.DeepClone();
-            }
-
             return new
             {
                 orderNumber = number,
                 type,
-                statusEnumObj = Enum.Parse<Entities.Enums.OrderStatusEnum>(status),
+                statusEnumObj = status,
                 workflowState,
                 createdChannel = "web",
                 orderForms = new[]
@@ -36,7 +29,7 @@ namespace GALREVAN.OrderService.Tests
                     {
                         name = "form",
                         lineItems = new[] { new { itemId = "sku-1", quantity = 2 }, new { itemId = "sku-2", quantity = 1 } },
-                        payments = new[] { payment }
+                        payments = new[] { payment ?? new { amount = 100, paymentMethod = "card" } }
                     }
                 }
             };

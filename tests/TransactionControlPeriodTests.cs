@@ -116,7 +116,7 @@ namespace GALREVAN.OrderService.Tests
             var payments = new[] { ("T-1", 10, "2026-12-01T08:00:00", "transaction"), ("T-2", 20, "2026-12-15T09:00:00", "transaction"), ("T-3", 30, "2026-12-31T23:00:00", "transaction"), ("T-4", 40, "2027-01-01T00:00:00", "transaction"), ("R-1", 50, "2026-12-10T00:00:00", "refund") };
             foreach (var (code, amount, date, type) in payments)
             {
-                await orders.SendAsync("POST", "api/v1/orders", OrderTests.NewOrder(code, amount: amount, paymentDate: date, paymentFields: new { transactionCode = code, type }));
+                await orders.SendAsync("POST", "api/v1/orders", OrderTests.NewOrder(code, payment: new { amount, paymentDate = date, transactionCode = code, type }));
             }
 
             var period = await client.SendAsync("POST", Periods, new { name = "December", fromDate = "2026-12-01", toDate = "2026-12-31", type = "transaction" });
