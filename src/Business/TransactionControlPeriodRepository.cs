@@ -49,7 +49,6 @@ namespace GALREVAN.OrderService.Business
             {
                 entity.Id = entity.Id == Guid.Empty ? Guid.NewGuid() : entity.Id;
                 entity.ApplicationId = applicationId;
-                entity.StatusEnumObj = default;
                 entity.CreatedOnDate = DateTime.UtcNow;
                 entity.CreatedByUserId = userId;
                 _context.Add(entity);

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using GALREVAN.OrderService.Business.Payment.Export;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.OrderService.Business;
@@ -25,7 +26,7 @@ namespace GALREVAN.OrderService.UserApis
         public void ConfigureServices(IServiceCollection services)
         {
             services.AddControllers()
-                .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new System.Text.Json.Serialization.JsonStringEnumConverter()));
+                .AddJsonOptions(options => options.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter()));
 
             services.AddApiVersioning();
 
