@@ -59,13 +59,14 @@ namespace GALREVAN.OrderService.Business
             var period = await FindAsync(applicationId, id);
             using var stream = new MemoryStream();
             await file.CopyToAsync(stream);
-            var header = ReadRows(stream.ToArray()).FirstOrDefault() ?? new List<string>();
+            var bytes = stream.ToArray();
+            var header = ReadRows(bytes).FirstOrDefault() ?? new List<string>();
             if (!header.SequenceEqual(PaymentExportService.Columns))
             {
                 throw new Exception("The file's header must be the template's: " + string.Join(", ", PaymentExportService.Columns));
             }
 
-            period.ImportFile = stream.ToArray();
+            period.ImportFile = bytes;
             period.StatusEnumObj = TransactionControlPeriodStatusEnum.Imported;
             period.LastModifiedOnDate = DateTime.UtcNow;
             period.LastModifiedByUserId = user.UserId;
