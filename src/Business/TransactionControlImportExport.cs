@@ -94,14 +94,10 @@ namespace GALREVAN.OrderService.Business
             var payments = await PaymentsAsync(applicationId, period, type);
             var text = new StringBuilder("Transaction code\tAmount in file\tAmount of payment\tResult\n");
             var results = new List<TransactionControlResultEnum>();
-            foreach (var row in ReadRows(period.ImportFile).Skip(1).Where(r => r.Count > 0 && r[0] != ""))
+            void Record(string code, decimal? fileAmount, OrderPayment payment, TransactionControlResultEnum result)
             {
-                var amount = decimal.Parse(row.ElementAtOrDefault(1) ?? "0", NumberStyles.Any, CultureInfo.InvariantCulture);
-                var payment = payments.FirstOrDefault(p => p.TransactionCode == row[0]);
-                var result = payment == null ? TransactionControlResultEnum.UnknownCode
-                    : payment.Amount == amount ? TransactionControlResultEnum.Matched : TransactionControlResultEnum.AmountMismatch;
                 results.Add(result);
-                text.Append($"{row[0]}\t{Text(amount)}\t{Text(payment?.Amount)}\t{result}\n");
+                text.Append($"{code}\t{Text(fileAmount)}\t{Text(payment?.Amount)}\t{result}\n");
                 if (payment != null)
                 {
                     payment.TransactionControlResult = result;
@@ -109,11 +105,17 @@ namespace GALREVAN.OrderService.Business
                 }
             }
 
-            foreach (var payment in payments)
+            foreach (var row in ReadRows(period.ImportFile).Skip(1).Where(r => r.Count > 0 && r[0] != ""))
             {
-                payment.TransactionControlResult = TransactionControlResultEnum.NotInFile;
-                results.Add(TransactionControlResultEnum.NotInFile);
-                text.Append($"{payment.TransactionCode}\t\t{Text(payment.Amount)}\t{TransactionControlResultEnum.NotInFile}\n");
+                var amount = decimal.Parse(row.ElementAtOrDefault(1) ?? "0", NumberStyles.Any, CultureInfo.InvariantCulture);
+                var payment = payments.FirstOrDefault(p => p.TransactionCode == row[0]);
+                Record(row[0], amount, payment, payment == null ? TransactionControlResultEnum.UnknownCode
+                    : payment.Amount == amount ? TransactionControlResultEnum.Matched : TransactionControlResultEnum.AmountMismatch);
+            }
+
+            foreach (var payment in payments.ToList())
+            {
+                Record(payment.TransactionCode, null, payment, TransactionControlResultEnum.NotInFile);
             }
 
             period.StatusEnumObj = results.All(r => r == TransactionControlResultEnum.Matched) ? TransactionControlPeriodStatusEnum.Reconciled : TransactionControlPeriodStatusEnum.Mismatched;
