@@ -49,7 +49,7 @@ namespace GALREVAN.OrderService.Tests
             Assert.Equal(id, (await client.SendAsync("GET", "v1/orders/by-ordernumber/A-1"))["id"].ToString());
 
             Assert.Equal(2, (await client.SendAsync("GET", "api/v1/orders"))["totalRecords"].GetValue<int>());
-            foreach (var query in new[] { "type=sale", "statusEnumObj=New", "workflowState=open&workflowState=other", "isSync=false&type=sale" })
+            foreach (var query in new[] { "type=sale", "statusEnumObj=New", "workflowState=open&workflowState=other", "isSync=false&type=sale", "filter=%7B%22workflowStates%22:%5B%22open%22%5D%7D" })
             {
                 var page = await client.SendAsync("GET", "api/v1/orders?" + query);
                 Assert.Equal("A-1", Assert.Single(page["content"].AsArray())["orderNumber"].ToString());

@@ -64,7 +64,7 @@ namespace GALREVAN.OrderService.UserApis
                     applicationId = parentAppId.Value;
                 }
 
-                var queryModel = JsonConvert.DeserializeObject<OrderLineItemQueryModel>(filter);
+                var queryModel = JsonConvert.DeserializeObject<OrderLineItemQueryModel>(filter) ?? new OrderLineItemQueryModel();
                 queryModel.Sort = sort;
                 queryModel.PageSize = size;
                 queryModel.CurrentPage = page;
@@ -131,6 +131,7 @@ namespace GALREVAN.OrderService.UserApis
                     throw new Exception("orderNotFound");
                 }
 
+                request.Id = id;
                 var result = await _orderLineItemService.PatchUpdateAsync(appId, new[] { request }, actor.UserId);
                 return result;
             });

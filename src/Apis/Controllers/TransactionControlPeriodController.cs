@@ -79,8 +79,8 @@ namespace GALREVAN.OrderService.Apis.Controllers
                 // The filter string defaults to "{ }", which gives a model whose properties are
                 // all at their defaults. Every value set below comes from its own query parameter
                 // and overwrites whatever the same key held in the filter JSON. A filter of "null"
-                // yields a null model, and the next line would then throw.
-                TransactionControlPeriodQueryModel queryModel = JsonConvert.DeserializeObject<TransactionControlPeriodQueryModel>(filter);
+                // yields a null model, and a model at its defaults takes its place.
+                TransactionControlPeriodQueryModel queryModel = JsonConvert.DeserializeObject<TransactionControlPeriodQueryModel>(filter) ?? new TransactionControlPeriodQueryModel();
 
                 queryModel.Sort = sort;
 

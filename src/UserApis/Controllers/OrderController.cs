@@ -52,13 +52,13 @@ namespace GALREVAN.OrderService.UserApis.Controllers
                                   applicationId = parentAppId.Value;
                               }
 
-                              var queryModel = JsonConvert.DeserializeObject<BaseOrderQueryModel>(filter);
+                              var queryModel = JsonConvert.DeserializeObject<BaseOrderQueryModel>(filter) ?? new BaseOrderQueryModel();
                               queryModel.Type = type;
                               queryModel.Sort = sort;
                               queryModel.PageSize = size;
                               queryModel.CurrentPage = page;
                               queryModel.ApplicationId = applicationId;
-                              if (workflowState != null)
+                              if (workflowState != null && workflowState.Count > 0)
                               {
                                   queryModel.WorkflowStates = workflowState;
                               }
