@@ -5,6 +5,7 @@ using Microsoft.Extensions.Logging;
 using Newtonsoft.Json;
 using GALREVAN.Framework.Common;
 using GALREVAN.Framework.ApiUtils.Controllers;
+using GALREVAN.Framework.ApiUtils.Responses;
 using GALREVAN.Framework.ApiUtils.Utils;
 using GALREVAN.OrderService.Apis.Models;
 using GALREVAN.OrderService.Business;
@@ -59,7 +60,7 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="filter"></param>
         /// <returns></returns>
         [HttpGet]
-        [ProducesResponseType(typeof(Framework.ApiUtils.Responses.ResponsePagination<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponsePagination<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> GetAllTransactionControlPeriodsAsync([FromQuery] DateTime? fromDate,
             [FromQuery] DateTime? toDate,
             [FromQuery] DateTime? createdOnDate,
@@ -110,15 +111,13 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="id"></param>
         /// <returns></returns>
         [HttpGet("{id}")]
-        [ProducesResponseType(typeof(Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> GetByIdAsync(Guid id)
         {
             return await ExecuteFunction((RequestUser actor, Guid? appId) =>
             {
-                // The nullable type changes nothing, because the right side of ?? is used when
-                // appId is null. Value is then read from this result.
-                Guid? applicationId = appId ?? actor.ApplicationId;
-                return _transactionControlPeriodRepository.FindAsync(applicationId.Value, id);
+                Guid applicationId = appId ?? actor.ApplicationId;
+                return _transactionControlPeriodRepository.FindAsync(applicationId, id);
             });
         }
 
@@ -128,8 +127,8 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="model"></param>
         /// <returns></returns>
         [HttpPost]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 400)]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 400)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> CreateAsync([FromBody] TransactionControlPeriodRequestModel model)
         {
             return await ExecuteFunction((RequestUser actor, Guid? appId) =>
@@ -155,8 +154,8 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="model"></param>
         /// <returns></returns>
         [HttpPut("{id}")]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 400)]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 400)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> UpdateAsync(Guid id, [FromBody] TransactionControlPeriodRequestModel model)
         {
             return await ExecuteFunction((RequestUser actor, Guid? appId) =>
@@ -183,7 +182,7 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="model"></param>
         /// <returns></returns>
         [HttpPatch("{id}")]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> PatchUpdateAsync(Guid id, [FromBody] TransactionControlPeriodPatchRequestModel model)
         {
             // The single-item patch goes through the same list-based repository method as the bulk
@@ -204,7 +203,7 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="models"></param>
         /// <returns></returns>
         [HttpPatch("many")]
-        [ProducesResponseType(typeof(Framework.ApiUtils.Responses.ResponseList<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseList<TransactionControlPeriodEntity>), 200)]
         public virtual async Task<IActionResult> PatchUpdateAsync([FromBody] List<TransactionControlPeriodPatchRequestModel> models)
         {
             return await ExecuteFunction(async (RequestUser actor, Guid? applicationId) =>
@@ -224,7 +223,7 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="id"></param>
         /// <returns></returns>
         [HttpDelete("{id}")]
-        [ProducesResponseType(typeof(GALREVAN.Framework.ApiUtils.Responses.ResponseObject<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseObject<TransactionControlPeriodEntity>), 200)]
         public async Task<IActionResult> DeleteAsync(Guid id)
         {
             return await ExecuteFunction(async (RequestUser actor, Guid? applicationId) =>
@@ -243,7 +242,7 @@ namespace GALREVAN.OrderService.Apis.Controllers
         /// <param name="deleteIds"></param>
         /// <returns></returns>
         [HttpPost("delete-many")]
-        [ProducesResponseType(typeof(Framework.ApiUtils.Responses.ResponseList<TransactionControlPeriodEntity>), 200)]
+        [ProducesResponseType(typeof(ResponseList<TransactionControlPeriodEntity>), 200)]
         public async Task<IActionResult> DeleteManyAsync([FromBody] Guid[] deleteIds)
         {
             return await ExecuteFunction(async (RequestUser actor, Guid? applicationId) =>
