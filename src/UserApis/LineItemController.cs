@@ -25,9 +25,9 @@ namespace GALREVAN.OrderService.UserApis
 
         private readonly IOrderLineItemService _orderLineItemService;
 
-        public LineItemController(IOrderLineItemService baseOrderLineItemService, IHttpRequestHelper httpRequestHelper, ILogger<OrderController> logger) : base(httpRequestHelper, logger)
+        public LineItemController(IOrderLineItemService orderLineItemService, IHttpRequestHelper httpRequestHelper, ILogger<OrderController> logger) : base(httpRequestHelper, logger)
         {
-            _orderLineItemService = baseOrderLineItemService;
+            _orderLineItemService = orderLineItemService;
         }
 
         /// <summary>
@@ -153,7 +153,7 @@ namespace GALREVAN.OrderService.UserApis
         [Obsolete("Using BaseOrder instead.")]
         [HttpPatch("many")]
         [ProducesResponseType(typeof(ResponseObject<OrderGroup>), 200)]
-        public virtual async Task<IActionResult> UpdatePatchMany([FromBody] System.Collections.Generic.List<OrderLineItemPatchUpdateModel> request)
+        public virtual async Task<IActionResult> UpdatePatchMany([FromBody] List<OrderLineItemPatchUpdateModel> request)
         {
             return await ExecuteFunction(async (RequestUser actor, Guid? applicationId) =>
             {

@@ -185,10 +185,10 @@ namespace GALREVAN.OrderService.UserApis.Controllers
                               command.ApplicationId = applicationId ?? actor.ApplicationId;
                               command.Actor = actor;
 
-                              var o = await _orderService.FindAsync(appId, id);
-                              if (o != null)
+                              var order = await _orderService.FindAsync(appId, id);
+                              if (order != null)
                               {
-                                  command.CreatedChannel = o.CreatedChannel;
+                                  command.CreatedChannel = order.CreatedChannel;
                               }
 
                               var result = await _mediator.Send(command, cancellationToken);
@@ -282,9 +282,9 @@ namespace GALREVAN.OrderService.UserApis.Controllers
         public virtual async Task<IActionResult> GetOrderPaymentsByOrderAsync([FromRoute] Guid orderId, [FromRoute] Guid orderFormId, [FromRoute] Guid id)
         {
             return await ExecuteFunction(
-                          async (RequestUser u, Guid? appId) =>
+                          async (RequestUser user, Guid? appId) =>
                           {
-                              var applicationId = appId ?? u.ApplicationId;
+                              var applicationId = appId ?? user.ApplicationId;
                               var payment = await _orderService.FindOrderPaymentAsync(applicationId, orderId, orderFormId, id);
                               return payment;
                           });
